@@ -7,7 +7,6 @@ using System.Security;
 using Microsoft.SharePoint.Client;
 using System.Web;
 using Microsoft.SharePoint.Client.Search.Query;
-using Microsoft.SharePoint.Client.Taxonomy;
 using SollaRo.CommonServicesReference;
 
 

@@ -7,6 +7,7 @@ using Microsoft.SharePoint.Client;
 using System.Security;
 using System.Net;
 using Microsoft.SharePoint.Client.Search.Query;
+using File = Microsoft.SharePoint.Client.File;
 
 namespace SharePointCrudLibrary
 {

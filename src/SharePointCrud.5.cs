@@ -8,6 +8,7 @@ using System.Linq;
 using System.Net.NetworkInformation;
 using System.Security;
 using System.Web;
+using File = System.IO.File;
 namespace SharePointCrudLibrary
 {
 	public partial class SharePointCrud

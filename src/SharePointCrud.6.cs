@@ -7,7 +7,6 @@ using System.Security;
 using System.Text;
 using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Client.Search.Query;
-using SharePointCrudLibrary.Models;
 using SollaRo.CommonServicesReference;
 
 namespace SharePointCrudLibrary

@@ -2,16 +2,13 @@ using SollaRo.CommonServicesReference.CommonClasses;
 using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Client.Utilities;
 using Microsoft.SharePoint.Client.Search.Query;
-using Microsoft.SharePoint.Client.UserProfiles;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using Microsoft.SharePoint.Client.Taxonomy;
 using Client = SollaRo.CommonServicesReference.CommonClasses.Client;
 using System.Runtime.Remoting.Contexts;
 using Microsoft.WindowsAzure.Storage.Blob;
-using Microsoft.SharePoint.Client.DynamicData;
 using Microsoft.WindowsAzure.Storage.Shared.Protocol;
 using System.Transactions;
 using System.IO;
@@ -120,7 +117,7 @@ namespace SharePointCrudLibrary
                     return true;
                 }
             }
-            foreach (string s in new[] { "Access Denied" })
+            foreach (string s in new[] { "access denied" })
             {
                 if (ex.Message.ToLower().Contains(s))
                 {
@@ -431,6 +428,46 @@ namespace SharePointCrudLibrary
             else
             {
                 NotAuthenticatedException();
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Returns the folder items of listName below folderPath, at every depth, with their FileRef,
+        /// FileDirRef and UniqueId. folderPath may be percent-encoded. Returns null when the query fails.
+        /// </summary>
+        private List<ListItem> GetAllFolders(string folderPath, string listName)
+        {
+            try
+            {
+                using (ClientContext context = Context)
+                {
+                    List list = context.Web.Lists.GetByTitle(listName);
+
+                    CamlQuery camlQuery = new CamlQuery();
+                    camlQuery.FolderServerRelativeUrl = Uri.UnescapeDataString(folderPath);
+                    camlQuery.ViewXml = "<View Scope='RecursiveAll'><Query><Where><Eq><FieldRef Name='FSObjType' />" +
+                        "<Value Type='Integer'>1</Value></Eq></Where></Query>" +
+                        "<ViewFields><FieldRef Name='FileRef' /><FieldRef Name='FileDirRef' /><FieldRef Name='UniqueId' /></ViewFields>" +
+                        "<RowLimit>5000</RowLimit></View>";
+
+                    List<ListItem> folders = new List<ListItem>();
+                    do
+                    {
+                        ListItemCollection listItems = list.GetItems(camlQuery);
+                        context.Load(listItems);
+                        context.ExecuteQuery();
+
+                        folders.AddRange(listItems);
+                        camlQuery.ListItemCollectionPosition = listItems.ListItemCollectionPosition;
+                    } while (camlQuery.ListItemCollectionPosition != null);
+
+                    return folders;
+                }
+            }
+            catch (Exception ex)
+            {
+                LogErrorMessage(ex);
                 return null;
             }
         }

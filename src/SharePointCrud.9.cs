@@ -1,4 +1,3 @@
-using SharePointCrudLibrary.Connector;
 using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Client.Search.Query;
 using System;

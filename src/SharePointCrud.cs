@@ -240,6 +240,70 @@ namespace SharePointCrudLibrary
                 return null;
             }
         }
+
+        public FileCollection GetFiles(string folderUrl)
+        {
+            if (IsAuthenticated)
+            {
+                try
+                {
+                    using (var clientContext = Context)
+                    {
+                        Web web = clientContext.Web;
+                        ResourcePath resourcePath = ResourcePath.FromDecodedUrl(folderUrl);
+                        Folder folder = web.GetFolderByServerRelativePath(resourcePath);
+
+                        // Only the files directly inside the folder, each with its path and name.
+                        FileCollection files = folder.Files;
+                        clientContext.Load(files);
+                        clientContext.ExecuteQuery();
+
+                        LogMessage("Files successfully retrieved!");
+                        return files;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    CustomFileException(ex);
+                    return null;
+                }
+            }
+
+            NotAuthenticatedException();
+            return null;
+        }
+
+        public FolderCollection GetFolders(string folderUrl)
+        {
+            if (IsAuthenticated)
+            {
+                try
+                {
+                    using (var clientContext = Context)
+                    {
+                        Web web = clientContext.Web;
+                        ResourcePath resourcePath = ResourcePath.FromDecodedUrl(folderUrl);
+                        Folder folder = web.GetFolderByServerRelativePath(resourcePath);
+
+                        // Only the subfolders directly inside the folder, each with its path and name.
+                        FolderCollection folders = folder.Folders;
+                        clientContext.Load(folders);
+                        clientContext.ExecuteQuery();
+
+                        LogMessage("Folders successfully retrieved!");
+                        return folders;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    CustomFileException(ex);
+                    return null;
+                }
+            }
+
+            NotAuthenticatedException();
+            return null;
+        }
         #endregion
 
         #region rename folder
