@@ -360,6 +360,7 @@ namespace SharePointCrudLibrary
                         var currFile = web.GetFileByServerRelativePath(resourcePath);
 
                         Stream stream = null;
+                        ClientResult<Stream> streamResult = null;
 
                         if (UseOnPrem)
                         {
@@ -370,13 +371,14 @@ namespace SharePointCrudLibrary
                         }
                         else
                         {
-                            var streamResult = currFile.OpenBinaryStream();
-                            stream = streamResult.Value;
+                            streamResult = currFile.OpenBinaryStream();
                         }
 
-                        // For the online branch, this call is what fills stream. The caller
-                        // receives a stream whose context is disposed when the using block ends.
+                        // For the online branch, this call is what fills streamResult, so its
+                        // Value is read only afterwards. The caller receives a stream whose
+                        // context is disposed when the using block ends.
                         ctx.ExecuteQuery();
+                        if (streamResult != null) stream = streamResult.Value;
 
                         LogMessage("File stream successfully retrieved!");
                         return stream;

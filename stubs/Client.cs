@@ -680,6 +680,7 @@ namespace Microsoft.SharePoint.Client
                 if (!node.IsFolder) throw SpNode.Exists(Paths.Trim(url));
                 return node;
             }
+            if (Paths.Trim(url) == "/") throw NotFound();
             var parentNode = Ensure(Paths.Parent(url));
             if (parentNode.List == null) throw NotFound();
             return parentNode.EnsureFolder(Paths.Leaf(url), Ctx.User);
