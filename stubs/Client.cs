@@ -453,7 +453,7 @@ namespace Microsoft.SharePoint.Client
         public string Description => L.Description;
         public int BaseTemplate => L.Template;
 
-        public Folder RootFolder => new Folder(Context, () => Live.Root);
+        public Folder RootFolder => new Folder(Context, () => Live.Root) { Bound = (Bound as SpList)?.Root };
         public FieldCollection Fields => new FieldCollection(Context, () => Live.Fields, () => Live);
         public ContentTypeCollection ContentTypes => new ContentTypeCollection(Context, () => Live.ContentTypes);
         public View DefaultView => new View(Context, this);
