@@ -283,6 +283,14 @@ namespace SharePointCrudLibrary
                             var resource = ResourcePath.FromDecodedUrl(fileUrl);
                             File file = web.GetFileByServerRelativePath(resource);
                             clientContext.Load(file, i => i.ListItemAllFields[columnInternalName]);
+                            // With maintainModifiedDate, Modified is read first and written back with the
+                            // update, so the update does not stamp a new one.
+                            if (maintainModifiedDate)
+                            {
+                                clientContext.Load(file.ListItemAllFields, i => i["Modified"]);
+                                clientContext.ExecuteQuery();
+                                file.ListItemAllFields["Modified"] = file.ListItemAllFields["Modified"];
+                            }
                             file.CheckOut();
                             var listItem = file.ListItemAllFields;
                             listItem[columnInternalName] = columnValue;
@@ -337,6 +345,14 @@ namespace SharePointCrudLibrary
                         var resource = ResourcePath.FromDecodedUrl(fileUrl);
                         File file = web.GetFileByServerRelativePath(resource);
                         clientContext.Load(file, i => i.ListItemAllFields[columnInternalName]);
+                        // With maintainModifiedDate, Modified is read first and written back with the
+                        // update, so the update does not stamp a new one.
+                        if (maintainModifiedDate)
+                        {
+                            clientContext.Load(file.ListItemAllFields, i => i["Modified"]);
+                            clientContext.ExecuteQuery();
+                            file.ListItemAllFields["Modified"] = file.ListItemAllFields["Modified"];
+                        }
                         file.CheckOut();
                         var listItem = file.ListItemAllFields;
                         listItem[columnInternalName] = columnValue;
