@@ -299,8 +299,7 @@ namespace SharePointCrudLibrary
         }
 
         /// <summary>
-        /// url is never read, so this loads the site of the current Context exactly as GetSite
-        /// does.
+        /// Loads the site at url, with this instance's credentials.
         /// </summary>
         public Microsoft.SharePoint.Client.Site GetSiteByUrl(string url)
         {
@@ -308,7 +307,7 @@ namespace SharePointCrudLibrary
             {
                 try
                 {
-                    using (var ctx = Context)
+                    using (var ctx = new ClientContext(url) { Credentials = Context.Credentials })
                     {
                         Microsoft.SharePoint.Client.Site site = ctx.Site;
                         ctx.Load(site);
