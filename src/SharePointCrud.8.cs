@@ -387,7 +387,7 @@ namespace SharePointCrudLibrary
                             // Descendants are matched by prefix against the absolute itemPath, as
                             // in the search version, and every descendant is attached, not just
                             // direct children.
-                            var subFolders = listItems.Where(x => x.FieldValuesAsText["FileRef"].ToString().StartsWith(itemPath) && x.FieldValuesAsText["FileRef"].ToString() != itemPath).ToList();
+                            var subFolders = listItems.Where(x => (serverAdress + x.FieldValuesAsText["FileRef"]).StartsWith(itemPath) && serverAdress + x.FieldValuesAsText["FileRef"] != itemPath).ToList();
                             if (subFolders.Any())
                             {
                                 res.HasSubFolders = true;
@@ -501,7 +501,12 @@ namespace SharePointCrudLibrary
                                 var myPath = item["Path"].ToString();
                                 var parentLink = item["ParentLink"].ToString();
                                 if (myPath == folderUrl)
-                                    return item as Folder;
+                                {
+                                    var folder = context.Web.GetFolderByServerRelativePath(ResourcePath.FromDecodedUrl(GetServerRelativeUrlFromFullUrlNonEncoded(myPath)));
+                                    context.Load(folder);
+                                    context.ExecuteQuery();
+                                    return folder;
+                                }
                             }
 
                             startRow += 500;
