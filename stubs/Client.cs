@@ -111,7 +111,6 @@ namespace Microsoft.SharePoint.Client
     {
         public FileSystemObjectType UnderlyingObjectType { get; set; }
         public string LeafName { get; set; }
-        public string FolderUrl { get; set; }
     }
 
     public class WebCreationInformation
@@ -292,7 +291,6 @@ namespace Microsoft.SharePoint.Client
     {
         internal User(ClientRuntimeContext context, string login) : base(context, () => login) { Bound = login ?? ""; LoginName = login; }
         public string LoginName { get; }
-        public string Title => LoginName;
     }
 
     public class UsageInfo
@@ -306,9 +304,7 @@ namespace Microsoft.SharePoint.Client
         internal Site(ClientRuntimeContext context, Func<object> resolver) : base(context, resolver) { }
         SpSite S => Srv<SpSite>();
 
-        public Guid Id => S.Id;
         public string Url => S.Authority + S.RootWeb.Url;
-        public string ServerRelativeUrl => S.RootWeb.Url;
         public UsageInfo Usage
         {
             get
@@ -337,10 +333,8 @@ namespace Microsoft.SharePoint.Client
         SpWeb W => Srv<SpWeb>();
         SpWeb Live => (SpWeb)Resolve();
 
-        public Guid Id => W.Id;
         public string Title => W.Title;
         public string ServerRelativeUrl => W.Url;
-        public string Url => W.Site.Authority + W.Url;
 
         public ListCollection Lists => new ListCollection(Context, this);
         public WebCollection Webs => new WebCollection(Context, this);
@@ -436,7 +430,7 @@ namespace Microsoft.SharePoint.Client
         {
             List created = null;
             created = new List(Context, () => created.Bound ?? throw NotFound());
-            Enqueue(() => created.Bound = W.AddList(parameters.Title, parameters.Description, parameters.TemplateType));
+            Enqueue(() => created.Bound = W.AddList(parameters.Title, parameters.TemplateType));
             return created;
         }
     }
@@ -450,7 +444,6 @@ namespace Microsoft.SharePoint.Client
 
         public Guid Id => L.Id;
         public string Title => L.Title;
-        public string Description => L.Description;
         public int BaseTemplate => L.Template;
 
         public Folder RootFolder => new Folder(Context, () => Live.Root) { Bound = (Bound as SpList)?.Root };
@@ -473,8 +466,7 @@ namespace Microsoft.SharePoint.Client
             Enqueue(() =>
             {
                 var list = Live;
-                var folder = parameters.FolderUrl == null ? list.Root : Ctx.SrvSite.FindNode(parameters.FolderUrl);
-                if (folder == null || folder.List != list) throw NotFound();
+                var folder = list.Root;
                 SpNode node;
                 if (parameters.UnderlyingObjectType == FileSystemObjectType.Folder)
                 {
@@ -613,7 +605,6 @@ namespace Microsoft.SharePoint.Client
         public string Name => N.Name.Split('/').Last();
         public string ServerRelativeUrl => N.Url;
         public Guid UniqueId => N.UniqueId;
-        public int ItemCount => N.Children.Count;
         public FileCollection Files => new FileCollection(Context, this);
         public FolderCollection Folders => new FolderCollection(Context, this);
         public ListItem ListItemAllFields => item ?? (item = new ListItem(Context, () => Live, Bound));
@@ -714,7 +705,7 @@ namespace Microsoft.SharePoint.Client
             Enqueue(() =>
             {
                 var node = File.Put(Ctx.SrvSite.FindNode(Paths.Parent(urlOfFile)), Paths.Leaf(urlOfFile), new byte[0], false, Ctx.User);
-                node.CheckIn(Ctx.User, "", CheckinType.MajorCheckIn);
+                node.CheckIn(Ctx.User, CheckinType.MajorCheckIn);
                 created.Bound = node;
             });
             return created;
@@ -744,10 +735,7 @@ namespace Microsoft.SharePoint.Client
         public string ServerRelativeUrl => N.Url;
         public string LinkingUrl => "";
         public Guid UniqueId => N.UniqueId;
-        public long Length => N.Content?.Length ?? 0;
         public DateTime TimeLastModified => N.Modified;
-        public DateTime TimeCreated => N.Created;
-        public string UIVersionLabel => N.Label;
         public CheckOutType CheckOutType => N.CheckedOutBy == null ? CheckOutType.None : CheckOutType.Online;
         public User CheckedOutByUser => new User(Context, N.CheckedOutBy);
         public User LockedByUser => new User(Context, N.CheckedOutBy);
@@ -781,11 +769,11 @@ namespace Microsoft.SharePoint.Client
         internal override void Loaded() => item?.Reload(Bound);
 
         public void CheckOut() => Enqueue(() => Live.CheckOut(Ctx.User));
-        public void CheckIn(string comment, CheckinType checkInType) => Enqueue(() => Live.CheckIn(Ctx.User, comment, checkInType));
+        public void CheckIn(string comment, CheckinType checkInType) => Enqueue(() => Live.CheckIn(Ctx.User, checkInType));
         public void UndoCheckOut() => Enqueue(() => Live.UndoCheckOut(Ctx.User));
-        public void Publish(string comment) => Enqueue(() => Live.Publish(Ctx.User, comment));
-        public void UnPublish(string comment) => Enqueue(() => Live.UnPublish(Ctx.User, comment));
-        public void Approve(string comment) => Enqueue(() => Live.Approve(Ctx.User, comment));
+        public void Publish(string comment) => Enqueue(() => Live.Publish(Ctx.User));
+        public void UnPublish(string comment) => Enqueue(() => Live.UnPublish(Ctx.User));
+        public void Approve(string comment) => Enqueue(() => Live.Approve(Ctx.User));
         public void DeleteObject() => Enqueue(() => Live.Delete(Ctx.User));
         public void Recycle() => DeleteObject();
 
@@ -803,7 +791,7 @@ namespace Microsoft.SharePoint.Client
                 var node = Live;
                 var copy = Put(Ctx.SrvSite.FindNode(Paths.Parent(strNewUrl)), Paths.Leaf(strNewUrl), node.Content, bOverWrite, Ctx.User);
                 copy.Values["Title"] = node.Value("Title");
-                if (copy.CheckedOutBy != null) copy.CheckIn(Ctx.User, "", CheckinType.MajorCheckIn);
+                if (copy.CheckedOutBy != null) copy.CheckIn(Ctx.User, CheckinType.MajorCheckIn);
             });
         }
 
@@ -875,9 +863,6 @@ namespace Microsoft.SharePoint.Client
 
         public int ID => V.Id;
         public string VersionLabel => V.Label;
-        public DateTime Created => V.Created;
-        public string CheckInComment => V.Comment;
-        public bool IsCurrentVersion => false;
 
         public void DeleteObject() => Enqueue(() => ((SpNode)file.Resolve()).DeleteVersion(((SpVersion)Resolve()).Id));
     }

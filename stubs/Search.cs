@@ -2,7 +2,6 @@
 // is queued like any request; when it runs, the KQL of the KeywordQuery is evaluated on every file, folder
 // and list item of the context's site collection (shared/STANDIN.md lists the properties it knows).
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -34,18 +33,14 @@ namespace Microsoft.SharePoint.Client.Search.Query
     {
         public IEnumerable<IDictionary<string, object>> ResultRows { get; internal set; }
         public int TotalRows { get; internal set; }
-        public int RowCount => ResultRows.Count();
     }
 
-    public class ResultTableCollection : IEnumerable<ResultTable>
+    public class ResultTableCollection
     {
         internal readonly List<ResultTable> Tables = new List<ResultTable>();
 
         public ResultTable this[int index] => Tables[index];
-        public int Count => Tables.Count;
         public IDictionary<string, string> QueryErrors { get; internal set; }
-        public IEnumerator<ResultTable> GetEnumerator() => Tables.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class SearchExecutor

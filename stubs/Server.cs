@@ -100,7 +100,6 @@ namespace SharePointStandIn
         public string Authority;
         public long Quota;
         public SpWeb RootWeb;
-        public Guid Id = Guid.NewGuid();
 
         public IEnumerable<SpWeb> AllWebs() => RootWeb.Descendants();
 
@@ -164,7 +163,6 @@ namespace SharePointStandIn
     {
         public SpSite Site;
         public SpWeb Parent;
-        public Guid Id = Guid.NewGuid();
         public string Url, Title;
         public bool Deleted;
         public SpNode RootFolder;
@@ -199,7 +197,7 @@ namespace SharePointStandIn
                 web.ContentTypes.Add(new SpContentType { Id = "0x0108", Name = "Task", Description = "Track a work item that you or your team needs to complete." });
                 web.ContentTypes.Add(new SpContentType { Id = "0x010108", Name = "Wiki Page", Description = "Create a wiki page." });
             }
-            web.AddList("Documents", "", (int)ListTemplateType.DocumentLibrary, "Shared Documents");
+            web.AddList("Documents", (int)ListTemplateType.DocumentLibrary, "Shared Documents");
             return web;
         }
 
@@ -218,12 +216,12 @@ namespace SharePointStandIn
             return list;
         }
 
-        public SpList AddList(string title, string description, int template, string url = null)
+        public SpList AddList(string title, int template, string url = null)
         {
             if (Lists.Any(l => string.Equals(l.Title, title, StringComparison.OrdinalIgnoreCase)))
                 throw new ServerException("A list, survey, discussion board, or document library with the specified title '" + title + "' already exists in this Web site.");
             var library = template == (int)ListTemplateType.DocumentLibrary || template == (int)ListTemplateType.WebPageLibrary;
-            var list = new SpList { Web = this, Title = title, Description = description, Template = template, IsLibrary = library };
+            var list = new SpList { Web = this, Title = title, Template = template, IsLibrary = library };
             list.Root = new SpNode { List = list, IsFolder = true, Name = url ?? (library ? title : "Lists/" + title) };
             var names = new List<string> { "ID", "Title", "Created", "Modified", "Author", "Editor", "FileRef", "FileDirRef", "FileLeafRef", "FSObjType", "UniqueId", "ContentTypeId" };
             var types = new List<string>();
@@ -244,7 +242,7 @@ namespace SharePointStandIn
     {
         public SpWeb Web;
         public Guid Id = Guid.NewGuid();
-        public string Title, Description;
+        public string Title;
         public int Template;
         public bool IsLibrary, EnableModeration, Deleted;
         public SpNode Root;
@@ -268,8 +266,6 @@ namespace SharePointStandIn
     {
         public int Major, Minor;
         public byte[] Content;
-        public DateTime Created;
-        public string CreatedBy, Comment;
         public int Id => Major * 512 + Minor;
         public string Label => Major + "." + Minor;
     }
@@ -300,7 +296,6 @@ namespace SharePointStandIn
         public SpWeb OwnerWeb => List != null ? List.Web : Web;
         public bool IsRoot => Parent == null;
         public DateTime Modified => Values.TryGetValue("Modified", out var m) && m is DateTime ? (DateTime)m : DateTime.MinValue;
-        public DateTime Created => Values.TryGetValue("Created", out var c) && c is DateTime ? (DateTime)c : DateTime.MinValue;
         public string Label => Major + "." + Minor;
 
         public SpNode Child(string name) => Children.FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
@@ -396,16 +391,16 @@ namespace SharePointStandIn
                 IsNew = true;
                 CheckedOutBy = user;
             }
-            else if (CheckedOutBy == null) PushVersion(user, null, false);
+            else if (CheckedOutBy == null) PushVersion(false);
             Content = content;
             Values["Modified"] = DateTime.UtcNow;
             Values["Editor"] = user;
         }
 
-        void PushVersion(string user, string comment, bool major)
+        void PushVersion(bool major)
         {
             if (!IsNew)
-                Versions.Add(new SpVersion { Major = Major, Minor = Minor, Content = CheckoutBase ?? Content, Created = Modified, CreatedBy = user, Comment = comment });
+                Versions.Add(new SpVersion { Major = Major, Minor = Minor, Content = CheckoutBase ?? Content });
             IsNew = false;
             CheckoutBase = null;
             if (major) { Major++; Minor = 0; } else Minor++;
@@ -419,7 +414,7 @@ namespace SharePointStandIn
             CheckoutBase = Content;
         }
 
-        public void CheckIn(string user, string comment, CheckinType type)
+        public void CheckIn(string user, CheckinType type)
         {
             if (CheckedOutBy == null) throw new ServerException("The file \"" + Url + "\" is not checked out.");
             CheckFree(user);
@@ -428,7 +423,7 @@ namespace SharePointStandIn
                 if (IsNew) { IsNew = false; Minor = 1; }
                 CheckoutBase = null;
             }
-            else PushVersion(user, comment, type == CheckinType.MajorCheckIn);
+            else PushVersion(type == CheckinType.MajorCheckIn);
             CheckedOutBy = null;
         }
 
@@ -441,21 +436,21 @@ namespace SharePointStandIn
             CheckedOutBy = null;
         }
 
-        public void Publish(string user, string comment)
+        public void Publish(string user)
         {
             CheckFree(user);
             if (CheckedOutBy != null) throw new ServerException("The file \"" + Url + "\" is checked out for editing by " + CheckedOutBy + ".");
-            PushVersion(user, comment, true);
+            PushVersion(true);
         }
 
-        public void UnPublish(string user, string comment)
+        public void UnPublish(string user)
         {
             CheckFree(user);
             if (Minor != 0 || Major == 0) throw new ServerException("You can only unpublish a published version.");
-            PushVersion(user, comment, false);
+            PushVersion(false);
         }
 
-        public void Approve(string user, string comment)
+        public void Approve(string user)
         {
             if (!List.EnableModeration) throw new ServerException("You can only approve documents in a list or library that requires content approval.");
             CheckFree(user);
