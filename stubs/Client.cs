@@ -635,7 +635,6 @@ namespace Microsoft.SharePoint.Client
     public class PropertyValues : ClientObject
     {
         internal PropertyValues(ClientRuntimeContext context) : base(context, () => true) { Bound = true; }
-        public Dictionary<string, object> FieldValues { get; } = new Dictionary<string, object>();
     }
 
     public class FolderCollection : ClientObjectCollection<Folder>
@@ -888,11 +887,11 @@ namespace Microsoft.SharePoint.Client
         internal FieldStringValues(ClientRuntimeContext context, Dictionary<string, object> values) : base(context, () => values)
         {
             Bound = values;
-            FieldValues = values.ToDictionary(p => p.Key, p => p.Value == null ? "" : Convert.ToString(p.Value, System.Globalization.CultureInfo.InvariantCulture));
+            texts = values.ToDictionary(p => p.Key, p => p.Value == null ? "" : Convert.ToString(p.Value, System.Globalization.CultureInfo.InvariantCulture));
         }
 
-        public Dictionary<string, string> FieldValues { get; }
-        public string this[string fieldName] => FieldValues.TryGetValue(fieldName, out var text) ? text : null;
+        readonly Dictionary<string, string> texts;
+        public string this[string fieldName] => texts.TryGetValue(fieldName, out var text) ? text : null;
     }
 
     public class ListItem : ClientObject
