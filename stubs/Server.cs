@@ -293,11 +293,8 @@ namespace SharePointStandIn
         public readonly List<SpVersion> Versions = new List<SpVersion>();
 
         public string Url => Parent == null ? Paths.Join((List != null ? List.Web : Web).Url, Name) : Paths.Join(Parent.Url, Name);
-        public SpWeb OwnerWeb => List != null ? List.Web : Web;
         public bool IsRoot => Parent == null;
         public DateTime Modified => Values.TryGetValue("Modified", out var m) && m is DateTime ? (DateTime)m : DateTime.MinValue;
-        public string Label => Major + "." + Minor;
-
         public SpNode Child(string name) => Children.FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
 
         public IEnumerable<SpNode> Descendants()
