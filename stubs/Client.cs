@@ -621,8 +621,7 @@ namespace Microsoft.SharePoint.Client
             Enqueue(() =>
             {
                 var node = Live;
-                var target = Ctx.SrvSite.FindNode(Paths.Parent(newUrl));
-                if (target == null || !target.IsFolder || target.List == null) throw NotFound();
+                var target = Ctx.SrvSite.ParentFolder(newUrl);
                 if (target.Child(Paths.Leaf(newUrl)) != null) throw SpNode.Exists(Paths.Trim(newUrl));
                 node.MoveTo(target, Paths.Leaf(newUrl));
             });
@@ -691,7 +690,7 @@ namespace Microsoft.SharePoint.Client
             var bytes = ReadAll(parameters.ContentStream);
             Enqueue(() =>
             {
-                var target = parameters.Url.StartsWith("/") ? Ctx.SrvSite.FindNode(Paths.Parent(parameters.Url)) : (SpNode)folder.Resolve();
+                var target = parameters.Url.StartsWith("/") ? Ctx.SrvSite.ParentFolder(parameters.Url) : (SpNode)folder.Resolve();
                 created.Bound = File.Put(target, Paths.Leaf(parameters.Url), bytes, parameters.Overwrite, Ctx.User);
             });
             return created;
@@ -703,7 +702,7 @@ namespace Microsoft.SharePoint.Client
             created = new File(Context, () => created.Bound ?? throw NotFound());
             Enqueue(() =>
             {
-                var node = File.Put(Ctx.SrvSite.FindNode(Paths.Parent(urlOfFile)), Paths.Leaf(urlOfFile), new byte[0], false, Ctx.User);
+                var node = File.Put(Ctx.SrvSite.ParentFolder(urlOfFile), Paths.Leaf(urlOfFile), new byte[0], false, Ctx.User);
                 node.CheckIn(Ctx.User, CheckinType.MajorCheckIn);
                 created.Bound = node;
             });
@@ -788,7 +787,7 @@ namespace Microsoft.SharePoint.Client
             Enqueue(() =>
             {
                 var node = Live;
-                var copy = Put(Ctx.SrvSite.FindNode(Paths.Parent(strNewUrl)), Paths.Leaf(strNewUrl), node.Content, bOverWrite, Ctx.User);
+                var copy = Put(Ctx.SrvSite.ParentFolder(strNewUrl), Paths.Leaf(strNewUrl), node.Content, bOverWrite, Ctx.User);
                 copy.Values["Title"] = node.Value("Title");
                 if (copy.CheckedOutBy != null) copy.CheckIn(Ctx.User, CheckinType.MajorCheckIn);
             });
@@ -799,8 +798,7 @@ namespace Microsoft.SharePoint.Client
             Enqueue(() =>
             {
                 var node = Live;
-                var target = Ctx.SrvSite.FindNode(Paths.Parent(newUrl));
-                if (target == null || !target.IsFolder || target.List == null) throw NotFound();
+                var target = Ctx.SrvSite.ParentFolder(newUrl);
                 var existing = target.Child(Paths.Leaf(newUrl));
                 if (existing == node) return;
                 if (existing != null)
@@ -821,7 +819,7 @@ namespace Microsoft.SharePoint.Client
             lock (Tenant.Sync)
             {
                 context.SignIn();
-                Put(context.SrvSite.FindNode(Paths.Parent(serverRelativeUrl)), Paths.Leaf(serverRelativeUrl), bytes, overwriteIfExists, context.User);
+                Put(context.SrvSite.ParentFolder(serverRelativeUrl), Paths.Leaf(serverRelativeUrl), bytes, overwriteIfExists, context.User);
             }
         }
 

@@ -130,6 +130,14 @@ namespace SharePointStandIn
             return null;
         }
 
+        /// <summary>The folder of a list that url lies in; "File Not Found." when there is none.</summary>
+        public SpNode ParentFolder(string url)
+        {
+            var folder = FindNode(Paths.Parent(url));
+            if (folder == null || !folder.IsFolder || folder.List == null) throw new ServerException("File Not Found.");
+            return folder;
+        }
+
         public SpNode FindById(Guid uniqueId)
         {
             return AllWebs().SelectMany(w => w.Lists).SelectMany(l => l.Root.Descendants()).FirstOrDefault(n => n.UniqueId == uniqueId);
