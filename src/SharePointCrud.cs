@@ -138,6 +138,9 @@ namespace SharePointCrudLibrary
 
         private ClientContext GetSharePointContext()
         {
+            // An instance built from a ClientContext has no Password: it keeps the caller's context.
+            if (Password == null) return Context;
+
             var context = new ClientContext(SharePointUrl);
 
             // On-premises servers take a Windows NetworkCredential; otherwise SharePoint Online

@@ -22,6 +22,9 @@ namespace SharePointCrudLibrary.Tests
             var withContext = new SharePointCrud(context);
             Assert.True(withContext.AuthenticateWithContext());
             Assert.True(withContext.FolderExists(host.Docs));
+            Assert.True(withContext.CreateFolder(host.Docs + "/Ctx"));
+            Assert.True(withContext.DeleteFolder(host.Docs + "/Ctx"), withContext.Message);
+            Assert.False(withContext.FolderExists(host.Docs + "/Ctx"));
         }
 
         [Fact]
