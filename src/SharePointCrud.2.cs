@@ -158,6 +158,7 @@ namespace SharePointCrudLibrary
                                 "<FieldRef Name='FileLeafRef' />" +
                             "</ViewFields>" +
                             "</View>";
+                        query.FolderServerRelativeUrl = subFolderRelUrl;
 
 
                         List<ListItem> allItems = new List<ListItem>();

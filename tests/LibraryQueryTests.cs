@@ -24,7 +24,7 @@ namespace SharePointCrudLibrary.Tests
         {
             var all = new[] { host.Docs + "/a.txt", host.Docs + "/B/b.txt", host.Docs + "/B/C/c.txt" };
             Assert.Equal(all, Refs(Crud.GetFilesPaged("Documents", "agent")).OrderBy(r => r.Length));
-            Assert.Equal(all.OrderBy(r => r), Refs(Crud.GetFilesPagedFromFolderPath("Documents", "", "agent")));
+            Assert.Equal(all.Skip(1), Refs(Crud.GetFilesPagedFromFolderPath("Documents", host.Docs + "/B", "agent")).OrderBy(r => r.Length));
 
             Assert.Null(Crud.GetFilesPagedAndFiltered("Documents", "agent", ""));
             Crud.CreateListField("Documents", "VCFileName");
