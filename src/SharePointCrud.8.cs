@@ -184,7 +184,8 @@ namespace SharePointCrudLibrary
                             var items = results.Value[0].ResultRows.ToList();                            
                             foreach (var item in items)
                             {
-                                var trim = item.TryGetValue("Title", out var title);                                
+                                item.TryGetValue("Title", out var title);
+                                returnResults.Add(new Client { Title = title?.ToString() });
                             }
                             startRow += 500;
                         } while (results.Value[0].ResultRows.Any());

@@ -28,8 +28,9 @@ namespace SollaRo.CommonServicesReference.AzureEntities
 
 namespace SollaRo.CommonServicesReference.CommonClasses
 {
-    /// <summary>A client of the maker's; the library calls none of its members.</summary>
+    /// <summary>A client of the maker's; the library sets only its Title.</summary>
     public class Client
     {
+        public string Title { get; set; }
     }
 }

@@ -108,7 +108,8 @@ namespace SharePointCrudLibrary.Tests
         {
             Crud.CreateList(new ListCreationInformation { Title = "Jobs", TemplateType = (int)ListTemplateType.Tasks });
             Crud.CreateTask("Jobs", "One", DateTime.Today, DateTime.Today);
-            Assert.Empty(Crud.GetClientsWithSearch("0x0108"));
+            Crud.CreateTask("Jobs", "Two", DateTime.Today, DateTime.Today);
+            Assert.Equal(new[] { "One", "Two" }, Crud.GetClientsWithSearch("0x0108").Select(c => c.Title).OrderBy(t => t));
             Assert.Equal("Files successfully retrieved!", Crud.Message);
             Assert.Null(new SharePointCrud(host.SiteUrl).GetClientsWithSearch("0x0108"));
         }
