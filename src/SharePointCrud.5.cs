@@ -371,6 +371,8 @@ namespace SharePointCrudLibrary
 
 						if(UseOnPrem)
 						{
+							context.Load(allVersions);
+							context.ExecuteQuery();
 							var result = allVersions.FirstOrDefault(x => x.ID == versionId);
 							if(result != null)
 							{

@@ -245,8 +245,9 @@ namespace SharePointCrudLibrary.Tests
 
             var onPrem = new SharePointCrud(host.SiteUrl, Host.User, Host.Password, useOnPrem: true);
             Assert.True(onPrem.Authenticate());
+            Assert.True(onPrem.UpdateFile(url, Bytes("v3")));
             Assert.True(onPrem.DeleteFileVersion(url, 512));
-            Assert.Equal(new[] { "2.0" }, Crud.GetFileVersions(url).Select(v => v.VersionLabel));
+            Assert.Equal(new[] { "2.0", "2.1" }, Crud.GetFileVersions(url).Select(v => v.VersionLabel));
         }
     }
 }
