@@ -493,6 +493,7 @@ namespace Microsoft.SharePoint.Client
             {
                 var list = Live;
                 list.Web.Lists.Remove(list);
+                list.Web.ListsFolder.Children.Remove(list.Root);
                 list.Deleted = true;
             });
         }
@@ -610,11 +611,9 @@ namespace Microsoft.SharePoint.Client
         public ListItem ListItemAllFields => item ?? (item = new ListItem(Context, () => Live, Bound));
         public PropertyValues Properties => new PropertyValues(Context);
 
-        public Folder ParentFolder => new Folder(Context, () =>
-        {
-            var node = Live;
-            return node.Parent ?? (node.List != null ? node.List.Web.RootFolder : throw NotFound());
-        });
+        public Folder ParentFolder => new Folder(Context, () => Parent(Live) ?? throw NotFound()) { Bound = Bound is SpNode node ? Parent(node) : null };
+
+        static SpNode Parent(SpNode node) => node.Parent ?? (node.List == null ? null : node.List.IsLibrary ? node.List.Web.RootFolder : node.List.Web.ListsFolder);
 
         public void MoveTo(string newUrl)
         {

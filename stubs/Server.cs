@@ -108,13 +108,14 @@ namespace SharePointStandIn
             return AllWebs().Where(w => Paths.Within(w.Url, url)).OrderByDescending(w => w.Url.Length).FirstOrDefault();
         }
 
-        /// <summary>The file, folder, list root or web root folder at a server-relative URL, or null.</summary>
+        /// <summary>The file, folder, list root, web root folder or web Lists folder at a server-relative URL, or null.</summary>
         public SpNode FindNode(string url)
         {
             url = Paths.Trim(url);
             var web = FindWeb(url);
             if (web == null) return null;
             if (Paths.Same(web.Url, url)) return web.RootFolder;
+            if (Paths.Same(web.ListsFolder.Url, url)) return web.ListsFolder;
             foreach (var list in web.Lists)
             {
                 if (!Paths.Within(list.Root.Url, url)) continue;
@@ -173,7 +174,7 @@ namespace SharePointStandIn
         public SpWeb Parent;
         public string Url, Title;
         public bool Deleted;
-        public SpNode RootFolder;
+        public SpNode RootFolder, ListsFolder;
         public readonly List<SpWeb> Webs = new List<SpWeb>();
         public readonly List<SpList> Lists = new List<SpList>();
         public readonly List<SpField> Fields = new List<SpField>();
@@ -183,6 +184,7 @@ namespace SharePointStandIn
         {
             var web = new SpWeb { Site = site, Parent = parent, Url = url, Title = title };
             web.RootFolder = new SpNode { Web = web, IsFolder = true, Name = "" };
+            web.ListsFolder = new SpNode { Web = web, IsFolder = true, Name = "Lists" };
             if (parent == null)
             {
                 foreach (var f in new[]
@@ -231,6 +233,7 @@ namespace SharePointStandIn
             var library = template == (int)ListTemplateType.DocumentLibrary || template == (int)ListTemplateType.WebPageLibrary;
             var list = new SpList { Web = this, Title = title, Template = template, IsLibrary = library };
             list.Root = new SpNode { List = list, IsFolder = true, Name = url ?? (library ? title : "Lists/" + title) };
+            if (url == null && !library) ListsFolder.Children.Add(list.Root);
             var names = new List<string> { "ID", "Title", "Created", "Modified", "Author", "Editor", "FileRef", "FileDirRef", "FileLeafRef", "FSObjType", "UniqueId", "ContentTypeId" };
             var types = new List<string>();
             if (library) { names.Add("File_x0020_Size"); types.Add("0x0101"); }

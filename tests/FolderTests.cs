@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Text;
+using Microsoft.SharePoint.Client;
 using Xunit;
 
 namespace SharePointCrudLibrary.Tests
@@ -20,9 +21,15 @@ namespace SharePointCrudLibrary.Tests
 
             var folder = Crud.GetFolder(host.Docs + "//A");
             Assert.Equal(host.Docs + "/A", folder.ServerRelativeUrl);
+            Assert.Equal(host.Docs, folder.ParentFolder.ServerRelativeUrl);
             Assert.Equal(new[] { "f.txt" }, folder.Files.Select(f => f.Name));
             Assert.Equal(new[] { "B" }, folder.Folders.Select(f => f.Name));
             Assert.Equal("A", folder.ListItemAllFields["FileLeafRef"]);
+
+            var tasks = new System.Uri(host.SiteUrl).AbsolutePath + "/Lists/Jobs";
+            Crud.CreateList(new ListCreationInformation { Title = "Jobs", TemplateType = (int)ListTemplateType.Tasks });
+            Assert.True(Crud.CreateFolder(tasks + "/Quarter 1/January"), Crud.Message);
+            Assert.True(Crud.FolderExists(tasks + "/Quarter 1/January"));
         }
 
         [Fact]
