@@ -390,7 +390,7 @@ namespace SharePointCrudLibrary
 
 						context.ExecuteQuery();
 
-						// This context is rebuilt whether or not a Password is held.
+						// This context is rebuilt when a Password is held; otherwise the caller's context stays.
 						Context = GetSharePointContext();
 
 						LogMessage("File versions successfully deleted!");
