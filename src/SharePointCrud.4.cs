@@ -283,14 +283,7 @@ namespace SharePointCrudLibrary
                             var resource = ResourcePath.FromDecodedUrl(fileUrl);
                             File file = web.GetFileByServerRelativePath(resource);
                             clientContext.Load(file, i => i.ListItemAllFields[columnInternalName]);
-                            // With maintainModifiedDate, Modified is read first and written back with the
-                            // update, so the update does not stamp a new one.
-                            if (maintainModifiedDate)
-                            {
-                                clientContext.Load(file.ListItemAllFields, i => i["Modified"]);
-                                clientContext.ExecuteQuery();
-                                file.ListItemAllFields["Modified"] = file.ListItemAllFields["Modified"];
-                            }
+                            if (maintainModifiedDate) KeepModifiedDate(clientContext, file);
                             file.CheckOut();
                             var listItem = file.ListItemAllFields;
                             listItem[columnInternalName] = columnValue;
@@ -345,14 +338,7 @@ namespace SharePointCrudLibrary
                         var resource = ResourcePath.FromDecodedUrl(fileUrl);
                         File file = web.GetFileByServerRelativePath(resource);
                         clientContext.Load(file, i => i.ListItemAllFields[columnInternalName]);
-                        // With maintainModifiedDate, Modified is read first and written back with the
-                        // update, so the update does not stamp a new one.
-                        if (maintainModifiedDate)
-                        {
-                            clientContext.Load(file.ListItemAllFields, i => i["Modified"]);
-                            clientContext.ExecuteQuery();
-                            file.ListItemAllFields["Modified"] = file.ListItemAllFields["Modified"];
-                        }
+                        if (maintainModifiedDate) KeepModifiedDate(clientContext, file);
                         file.CheckOut();
                         var listItem = file.ListItemAllFields;
                         listItem[columnInternalName] = columnValue;
@@ -675,6 +661,17 @@ namespace SharePointCrudLibrary
                 NotAuthenticatedException();
                 return false;
             }
+        }
+
+        /// <summary>
+        /// Reads the file's Modified and writes it back with the coming update, so the update does not
+        /// stamp a new one.
+        /// </summary>
+        private static void KeepModifiedDate(ClientContext clientContext, File file)
+        {
+            clientContext.Load(file.ListItemAllFields, i => i["Modified"]);
+            clientContext.ExecuteQuery();
+            file.ListItemAllFields["Modified"] = file.ListItemAllFields["Modified"];
         }
 
         private byte[] StreamToBytes(System.IO.Stream stream)
