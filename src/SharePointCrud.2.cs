@@ -531,6 +531,10 @@ namespace SharePointCrudLibrary
                             ctx.ExecuteQuery();
                         }
 
+                        // Both branches replaced the file object with one that was never loaded.
+                        ctx.Load(file);
+                        ctx.ExecuteQuery();
+
                         if (Password != null) Context = GetSharePointContext();
                         LogMessage("File successfully updated!");
                         return file.UniqueId;
@@ -609,6 +613,10 @@ namespace SharePointCrudLibrary
 
                             ctx.ExecuteQuery();
                         }
+
+                        // Both branches replaced the file object with one that was never loaded.
+                        ctx.Load(file, f => f.ListItemAllFields, f => f.UniqueId);
+                        ctx.ExecuteQuery();
 
                         if (Password != null) Context = GetSharePointContext();
                         LogMessage("File successfully updated!");
@@ -761,6 +769,8 @@ namespace SharePointCrudLibrary
                             file = web.GetFileByServerRelativePath(resFilePath);
 
                             TryCheckIn(ctx, file, "Initial upload.", CheckinType.MinorCheckIn);
+                            ctx.Load(file);
+                            ctx.ExecuteQuery();
                         }
                         else
                         {

@@ -50,6 +50,8 @@ namespace SharePointCrudLibrary
 
                             //Check in if needed
                             TryCheckIn(ctx, finalFile, "Initial upload.", CheckinType.MinorCheckIn);
+                            ctx.Load(finalFile);
+                            ctx.ExecuteQuery();
                         }
                         else
                         {

@@ -720,12 +720,13 @@ namespace Microsoft.SharePoint.Client
 
     public class File : ClientObject
     {
-        bool missing;
+        bool missing, loaded;
         ListItem item;
 
         internal File(ClientRuntimeContext context, Func<object> resolver) : base(context, resolver) { }
-        internal File(ClientRuntimeContext context, SpNode node) : base(context, () => node) { Bound = node; }
-        SpNode N => Srv<SpNode>();
+        internal File(ClientRuntimeContext context, SpNode node) : base(context, () => node) { Bound = node; loaded = true; }
+        // Its properties are read only once the file has been loaded (or came in a loaded collection).
+        SpNode N => loaded ? Srv<SpNode>() : throw new PropertyOrFieldNotInitializedException();
         SpNode Live => (SpNode)Resolve();
 
         public string Name => N.Name;
@@ -760,6 +761,7 @@ namespace Microsoft.SharePoint.Client
                 missing = true;
                 return;
             }
+            loaded = true;
             Loaded();
         }
 
