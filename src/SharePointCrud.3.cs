@@ -480,7 +480,6 @@ namespace SharePointCrudLibrary
                     {
                         var web = ctx.Web;
                         var resourcePath = ResourcePath.FromDecodedUrl(fileUrl);
-                        var newResourcePath = ResourcePath.FromDecodedUrl(newFileUrl);
                         var currFile = web.GetFileByServerRelativePath(resourcePath);
 
                         ctx.Load(currFile);
@@ -489,11 +488,15 @@ namespace SharePointCrudLibrary
                         //Create folder if it doesn't exist
                         string serverRelativeNewFileFolderUrl = newFileUrl.Substring(0,
                             newFileUrl.LastIndexOf("/", StringComparison.Ordinal));
-                        EnsureFolderTreeExists(serverRelativeNewFileFolderUrl);
+                        destCrud.EnsureFolderTreeExists(serverRelativeNewFileFolderUrl);
 
-                        // This move always overwrites an existing target. It runs entirely through
-                        // this instance's context.
-                        currFile.MoveToUsingPath(newResourcePath, MoveOperations.Overwrite);
+                        // The target may lie in another site collection, which a move can't reach:
+                        // destCrud uploads the content there, overwriting an existing target, and
+                        // the file then leaves this site.
+                        var content = currFile.OpenBinaryStream();
+                        ctx.ExecuteQuery();
+                        if (!destCrud.UploadFile(newFileUrl, StreamToBytes(content.Value))) throw new Exception(destCrud.Message);
+                        currFile.DeleteObject();
                         ctx.ExecuteQuery();
 
                         //Refresh the context

@@ -181,16 +181,14 @@ namespace SharePointCrudLibrary.Tests
         }
 
         [Fact]
-        public void MoveFileBetweenCentersMovesToAnotherWebOfTheSite()
+        public void MoveFileBetweenCentersMovesToTheDestinationSite()
         {
-            Assert.True(Crud.CreateWeb(new WebCreationInformation { Url = "center", Title = "Center" }));
+            var center = new Host();
             var url = host.Docs + "/m.txt";
-            var id = Crud.CreateFileReturnId(url, Bytes("m"));
-            var target = new Uri(host.SiteUrl).AbsolutePath + "/center/Shared Documents/In/m.txt";
-            Assert.True(Crud.MoveFileBetweenCenters(null, url, target));
+            Assert.True(Crud.CreateFile(url, Bytes("m")));
+            Assert.True(Crud.MoveFileBetweenCenters(center.Crud, url, center.Docs + "/In/m.txt"));
             Assert.False(Crud.FileExists(url));
-            Assert.Equal(target, Crud.GetFileById(id).ServerRelativeUrl);
-            Assert.Equal("m", Read(target));
+            Assert.Equal("m", Encoding.UTF8.GetString(center.Crud.GetFileBytes(center.Docs + "/In/m.txt")));
         }
 
         [Fact]
