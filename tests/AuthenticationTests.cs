@@ -25,6 +25,9 @@ namespace SharePointCrudLibrary.Tests
             Assert.True(withContext.CreateFolder(host.Docs + "/Ctx"));
             Assert.True(withContext.DeleteFolder(host.Docs + "/Ctx"), withContext.Message);
             Assert.False(withContext.FolderExists(host.Docs + "/Ctx"));
+            Assert.True(withContext.CreateFolderFromFolderArray(new[] { host.Docs + "/Ctx2" }), withContext.Message);
+            Assert.True(withContext.RecycleFolder(host.Docs + "/Ctx2"), withContext.Message);
+            Assert.False(withContext.FolderExists(host.Docs + "/Ctx2"));
         }
 
         [Fact]
