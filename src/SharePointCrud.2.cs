@@ -233,7 +233,7 @@ namespace SharePointCrudLibrary
                         // are added and checked in directly.
                         if (FileExists(fileUrls[i]))
                         {
-                            using (FileStream fs = new FileStream(filePaths[i], FileMode.Open))
+                            using (FileStream fs = new FileStream(filePaths[i], FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                             {
                                 // # Create a parent folder path # //
                                 int lastforwardSlashPos = fileUrls[i].LastIndexOf("/");
@@ -289,7 +289,7 @@ namespace SharePointCrudLibrary
                         }
                         else
                         {
-                            using (FileStream fileStream = new FileStream(filePaths[i], FileMode.Open))
+                            using (FileStream fileStream = new FileStream(filePaths[i], FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                             {
                                 int lastforwardSlashPos = fileUrls[i].LastIndexOf("/", StringComparison.Ordinal);
                                 string parentFolderPath = lastforwardSlashPos >= 0 ? fileUrls[i].Remove(lastforwardSlashPos) : string.Empty;

@@ -118,7 +118,7 @@ namespace SharePointCrudLibrary
                 try
                 {
                     using (var ctx = Context)
-                    using (var fstream = new FileStream(filePath, FileMode.Open))
+                    using (var fstream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     {
                         var web = ctx.Web;
                         int index = fileUrl.LastIndexOf("/", StringComparison.Ordinal);
@@ -243,7 +243,7 @@ namespace SharePointCrudLibrary
                 try
                 {
                     using (var ctx = Context)
-                    using (var fstream = new FileStream(filePath, FileMode.Open))
+                    using (var fstream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     {
                         var web = ctx.Web;
                         int index = fileUrl.LastIndexOf("/", StringComparison.Ordinal);

@@ -514,10 +514,9 @@ namespace SharePointCrudLibrary
                     }
 
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
-                    // Outer failures return false without the CustomFileException call the other
-                    // methods make.
+                    CustomFileException(e);
                     return false;
                 }
 
