@@ -168,9 +168,9 @@ namespace SharePointCrudLibrary
 							// skip branch.
 							if (OverwriteFileIfNewer && isLocalFileNewer || !OverwriteFileIfNewer)
 							{
-								// Check-out, overwrite and minor check-in are only queued here.
-								// They all go to the server in one batch, in this order, at the
-								// next ExecuteQueryWithIncrementalRetry.
+								// Check-out and overwrite are only queued here. They go to the
+								// server in one batch, in this order, at the next
+								// ExecuteQueryWithIncrementalRetry.
 								file.CheckOut();
 
 								// The whole local file is read into memory before it is uploaded.
@@ -184,15 +184,16 @@ namespace SharePointCrudLibrary
 									Overwrite = true
 								};
 								file = folder.Files.Add(fileCreationInformation);
-								file.CheckIn("Updated.", CheckinType.MinorCheckIn);
 
 								context.ExecuteQueryWithIncrementalRetry(5, 30000);
 
 								// Saving the file content stamps its own Modified value. The local
 								// last-write time is therefore written afterwards, in a second
-								// request, once the file exists with its new content.
+								// request, while the file is still checked out; the minor
+								// check-in follows it.
 								file.ListItemAllFields["Modified"] = localModified;
 								file.ListItemAllFields.Update();
+								file.CheckIn("Updated.", CheckinType.MinorCheckIn);
 
 								context.ExecuteQueryWithIncrementalRetry(5, 30000);
 

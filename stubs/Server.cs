@@ -478,6 +478,8 @@ namespace SharePointStandIn
             foreach (var key in values.Keys)
                 if (List.Field(key) == null) throw new ServerException("Column '" + key + "' does not exist. It may have been deleted by another user.");
             CheckFree(user);
+            // A file that is not checked out gets a new minor version for the changed properties.
+            if (!IsFolder && List.IsLibrary && CheckedOutBy == null) PushVersion(false);
             foreach (var pair in values)
                 if (!ServerKept.Contains(pair.Key)) Values[pair.Key] = pair.Value;
             if (!values.ContainsKey("Modified")) Values["Modified"] = DateTime.UtcNow;

@@ -80,6 +80,7 @@ namespace SharePointCrudLibrary.Tests
             Assert.Equal(written.AddSeconds(1), Crud.GetFileBasic(url).TimeLastModified);
             Assert.Equal("two", System.Text.Encoding.UTF8.GetString(Crud.GetFileBytes(url)));
             Assert.False(Crud.FileCheckedOut(url));
+            Assert.Equal("0.1", Crud.GetFileVersions(url).Single().VersionLabel);
         }
     }
 }
