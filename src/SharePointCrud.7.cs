@@ -81,11 +81,10 @@ namespace SharePointCrudLibrary
                             // Otherwise only the listed keys are written, with exact matching.
                             if (fieldsToUpdate == null || fieldsToUpdate.Contains(field.Key))
                             {
-                                // A hyperlink value is written as its Description text only, so
-                                // its Url is not sent.
+                                // A hyperlink value is written whole, its Url with its Description.
                                 if (field.Value is FieldUrlValue urlValue)
                                 {
-                                    listItemUpdate[field.Key] = urlValue.Description;
+                                    listItemUpdate[field.Key] = urlValue;
                                 }
                                 else
                                 {

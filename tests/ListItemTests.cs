@@ -49,11 +49,12 @@ namespace SharePointCrudLibrary.Tests
         }
 
         [Fact]
-        public void UpdateWritesAHyperlinkAsItsDescriptionAndRefusesUnknownColumns()
+        public void UpdateKeepsAHyperlinkAndRefusesUnknownColumns()
         {
             Crud.CreateListFieldHyperlink("Tasks", "Link");
             seed["Link"] = new FieldUrlValue { Url = "https://contoso.sharepoint.com", Description = "Home" };
-            Assert.Equal("Home", Crud.UpdateListItem(tasks, 1, seed, new[] { "Link" })["Link"]);
+            Crud.UpdateListItem(tasks, 1, seed, new[] { "Link" });
+            Assert.Equal("https://contoso.sharepoint.com", ((FieldUrlValue)Crud.GetListItem(tasks, 1)["Link"]).Url);
 
             seed["Colour"] = "red";
             Assert.Null(Crud.UpdateListItem(tasks, 1, seed, new[] { "Colour" }));
