@@ -745,6 +745,15 @@ namespace SharePointCrudLibrary
             return expressions.ToArray();
         }
 
+        /// <summary>
+        /// The source item's values that a list can take: the server keeps its read-only fields (ID,
+        /// FileRef, Created...) itself and refuses an update that writes them. fields must be loaded.
+        /// </summary>
+        private static IEnumerable<KeyValuePair<string, object>> WritableFieldValues(ListItem listItem, FieldCollection fields)
+        {
+            return listItem.FieldValues.Where(v => !fields.Any(f => f.InternalName == v.Key && f.ReadOnlyField)).ToList();
+        }
+
 
         public List<ListItem> GetListItemsPagedDeep(Guid listGuid, List<string> includeFields)
         {
@@ -916,6 +925,9 @@ namespace SharePointCrudLibrary
                         Web spWeb = ctx.Web;
 
                         List docsList = spWeb.Lists.GetById(listGuid);
+                        var fields = docsList.Fields;
+                        ctx.Load(fields);
+                        ctx.ExecuteQuery();
 
                         var itemCreateInfo = new ListItemCreationInformation
                         {
@@ -925,10 +937,8 @@ namespace SharePointCrudLibrary
 
                         ListItem newListItem = docsList.AddItem(itemCreateInfo);
 
-                        // Every field value from the source item is copied, read-only system
-                        // fields included. The server may reject some of them, which makes
-                        // ExecuteQuery throw.
-                        foreach (var keyValuePair in listItem.FieldValues)
+                        // Every field value from the source item that the list can take is copied.
+                        foreach (var keyValuePair in WritableFieldValues(listItem, fields))
                         {
                             newListItem[keyValuePair.Key] = keyValuePair.Value;
                         }

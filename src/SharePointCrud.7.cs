@@ -19,11 +19,14 @@ namespace SharePointCrudLibrary
                     {
                         var web = clientContext.Web;
                         var list = web.Lists.GetById(listGuid);
+                        var fields = list.Fields;
+                        clientContext.Load(fields);
+                        clientContext.ExecuteQuery();
 
                         foreach (var listItem in listItems)
                         {
                             // Every input item needs a Title. A missing or null one throws before
-                            // anything is sent, and the method returns null.
+                            // any item is sent, and the method returns null.
                             var itemCreateInfo = new ListItemCreationInformation
                             {
                                 UnderlyingObjectType = listItem.FileSystemObjectType,
@@ -31,7 +34,7 @@ namespace SharePointCrudLibrary
                             };
                             var listItemCreated = list.AddItem(itemCreateInfo);
 
-                            foreach (var field in listItem.FieldValues)
+                            foreach (var field in WritableFieldValues(listItem, fields))
                                 listItemCreated[field.Key] = field.Value;
 
                             listItemCreated.Update();
@@ -74,11 +77,15 @@ namespace SharePointCrudLibrary
                         var web = clientContext.Web;
                         var list = web.Lists.GetById(listGuid);
                         var listItemUpdate = list.GetItemById(listItemId);
+                        var fields = list.Fields;
+                        clientContext.Load(fields);
+                        clientContext.ExecuteQuery();
 
-                        foreach (var field in listItem.FieldValues.ToList())
+                        foreach (var field in fieldsToUpdate == null ? WritableFieldValues(listItem, fields) : listItem.FieldValues.ToList())
                         {
-                            // A null fieldsToUpdate writes every field the source item holds.
-                            // Otherwise only the listed keys are written, with exact matching.
+                            // A null fieldsToUpdate writes every field the source item holds that
+                            // the list can take. Otherwise only the listed keys are written, with
+                            // exact matching.
                             if (fieldsToUpdate == null || fieldsToUpdate.Contains(field.Key))
                             {
                                 // A hyperlink value is written whole, its Url with its Description.
@@ -494,8 +501,8 @@ namespace SharePointCrudLibrary
         }
 
         /// <summary>
-        /// Copies every field value of the given item into a new task. The item must carry a Title,
-        /// or the method returns null.
+        /// Copies every field value of the given item that the list can take into a new task. The
+        /// item must carry a Title, or the method returns null.
         /// </summary>
         public ListItem CreateTask(string taskFolderName, ListItem taskListItem)
         {
@@ -510,6 +517,9 @@ namespace SharePointCrudLibrary
                         clientContext.ExecuteQuery();
 
                         var taskList = web.GetList(string.Format("{0}/Lists/{1}", web.ServerRelativeUrl, taskFolderName));
+                        var fields = taskList.Fields;
+                        clientContext.Load(fields);
+                        clientContext.ExecuteQuery();
                         var listItemCreationInfo = new ListItemCreationInformation
                         {
                             UnderlyingObjectType = taskListItem.FileSystemObjectType,
@@ -518,7 +528,7 @@ namespace SharePointCrudLibrary
 
                         ListItem taskItem = taskList.AddItem(listItemCreationInfo);
 
-                        foreach (var field in taskListItem.FieldValues)
+                        foreach (var field in WritableFieldValues(taskListItem, fields))
                             taskItem[field.Key] = field.Value;
 
                         taskItem.Update();
@@ -543,8 +553,8 @@ namespace SharePointCrudLibrary
         }
 
         /// <summary>
-        /// Writes every field value of the given item onto the task with this id. No field list
-        /// filters what is sent.
+        /// Writes every field value of the given item that the list can take onto the task with
+        /// this id. No field list filters what is sent.
         /// </summary>
         public ListItem UpdateTask(string taskFolderName, int taskId, ListItem taskListItem)
         {
@@ -560,8 +570,11 @@ namespace SharePointCrudLibrary
 
                         var taskList = web.GetList(string.Format("{0}/Lists/{1}", web.ServerRelativeUrl, taskFolderName));
                         ListItem taskItem = taskList.GetItemById(taskId);
+                        var fields = taskList.Fields;
+                        clientContext.Load(fields);
+                        clientContext.ExecuteQuery();
 
-                        foreach (var field in taskListItem.FieldValues)
+                        foreach (var field in WritableFieldValues(taskListItem, fields))
                             taskItem[field.Key] = field.Value;
 
                         taskItem.Update();

@@ -527,6 +527,7 @@ namespace Microsoft.SharePoint.Client
         public string StaticName => F.StaticName;
         public string TypeAsString => F.Type;
         public bool Hidden => F.Hidden;
+        public bool ReadOnlyField => F.ReadOnly;
         public string SchemaXml => F.SchemaXml;
     }
 

@@ -155,9 +155,13 @@ namespace SharePointStandIn
 
     internal class SpField
     {
+        static readonly HashSet<string> ReadOnlyNames = new HashSet<string>
+            { "ID", "Created", "Modified", "Author", "Editor", "FileRef", "FileDirRef", "FSObjType", "UniqueId", "File_x0020_Size" };
+
         public Guid Id = Guid.NewGuid();
         public string InternalName, Title, StaticName, Type, SchemaXml;
         public bool Hidden;
+        public bool ReadOnly => ReadOnlyNames.Contains(InternalName);
 
         public SpField(string internalName, string title, string type)
         {
@@ -476,7 +480,12 @@ namespace SharePointStandIn
         {
             if (List == null) throw new ServerException("File Not Found.");
             foreach (var key in values.Keys)
+            {
                 if (List.Field(key) == null) throw new ServerException("Column '" + key + "' does not exist. It may have been deleted by another user.");
+                // Created, Modified, Author and Editor are read-only too, yet take a value.
+                if (List.Field(key).ReadOnly && ServerKept.Contains(key))
+                    throw new ServerException("Invalid data has been used to update the list item. The field you are trying to update may be read only.");
+            }
             CheckFree(user);
             // A file that is not checked out gets a new minor version for the changed properties.
             if (!IsFolder && List.IsLibrary && CheckedOutBy == null) PushVersion(false);
