@@ -1061,11 +1061,11 @@ namespace SharePointCrudLibrary
 								// example "Due Date" becomes "DueDate". AddFieldInternalNameHint
 								// makes the server use that Name. The true argument adds the field
 								// to the default view.
-								desiredField = list.Fields.AddFieldAsXml(@"<Field DisplayName='" + fieldName + "' Name='" + fieldName.Replace(" ", string.Empty) + "' Type='" + dataType + "' />", true, AddFieldOptions.AddFieldInternalNameHint);
+								desiredField = list.Fields.AddFieldAsXml(@"<Field DisplayName='" + SecurityElement.Escape(fieldName) + "' Name='" + SecurityElement.Escape(fieldName.Replace(" ", string.Empty)) + "' Type='" + dataType + "' />", true, AddFieldOptions.AddFieldInternalNameHint);
 							}
 							else
 							{
-								desiredField = list.Fields.AddFieldAsXml(@"<Field DisplayName='" + fieldName + "' Name='" + fieldName.Replace(" ", string.Empty) + "' Type='" + dataType + @"' Hidden=""TRUE"" />", true, AddFieldOptions.AddFieldInternalNameHint);
+								desiredField = list.Fields.AddFieldAsXml(@"<Field DisplayName='" + SecurityElement.Escape(fieldName) + "' Name='" + SecurityElement.Escape(fieldName.Replace(" ", string.Empty)) + "' Type='" + dataType + @"' Hidden=""TRUE"" />", true, AddFieldOptions.AddFieldInternalNameHint);
 							}
 							// The field, the list update and the load of the new field are sent
 							// together in the single ExecuteQuery below.

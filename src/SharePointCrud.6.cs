@@ -35,20 +35,17 @@ namespace SharePointCrudLibrary
                             List list = spWeb.Lists.GetByTitle(listName);
                             ctx.Load(list.Fields);
 
-                            // In a plain string "{{" is two literal braces, not an escape. The
-                            // List attribute therefore carries the id wrapped in doubled braces.
-                            string lookupListIdFormatted = "{{" + lookupListId.ToString() + "}}";
-                            string fieldNameNoSpaces = fieldName.Replace(" ", string.Empty);
+                            // The List attribute carries the id wrapped in braces.
+                            string lookupListIdFormatted = "{" + lookupListId.ToString() + "}";
+                            string fieldNameNoSpaces = SecurityElement.Escape(fieldName.Replace(" ", string.Empty));
 
                             StringBuilder stringBuilder = new StringBuilder();
-                            // The text is passed through string.Format and then again through
-                            // AppendFormat. A brace in fieldName or fieldToDisplayFromLookupList
-                            // makes the second pass throw FormatException, which the catch below
-                            // turns into a null return.
-                            stringBuilder.AppendFormat(string.Format("<Field Type='Lookup' DisplayName='{0}' Name='{1}' ", fieldName, fieldNameNoSpaces));
-                            stringBuilder.AppendFormat(string.Format("Required='FALSE' EnforceUniqueValues='FALSE' List='{0}' ", lookupListIdFormatted));
-                            stringBuilder.AppendFormat(string.Format("ShowField='{0}' UnlimitedLengthInDocumentLibrary='FALSE' RelationshipDeleteBehavior='None' ", fieldToDisplayFromLookupList));
-                            stringBuilder.AppendFormat(string.Format("StaticName='{0}Lookup' />", fieldNameNoSpaces));
+                            // The text is formatted once, with the names escaped for the XML, so a
+                            // brace or a quote in them is kept as it is.
+                            stringBuilder.Append(string.Format("<Field Type='Lookup' DisplayName='{0}' Name='{1}' ", SecurityElement.Escape(fieldName), fieldNameNoSpaces));
+                            stringBuilder.Append(string.Format("Required='FALSE' EnforceUniqueValues='FALSE' List='{0}' ", lookupListIdFormatted));
+                            stringBuilder.Append(string.Format("ShowField='{0}' UnlimitedLengthInDocumentLibrary='FALSE' RelationshipDeleteBehavior='None' ", SecurityElement.Escape(fieldToDisplayFromLookupList)));
+                            stringBuilder.Append(string.Format("StaticName='{0}Lookup' />", fieldNameNoSpaces));
 
                             // With AddFieldInternalNameHint the Name attribute is used as the
                             // internal name, so a display name such as "Project Owner" becomes the
@@ -99,15 +96,14 @@ namespace SharePointCrudLibrary
                             List list = spWeb.Lists.GetByTitle(listName);
                             ctx.Load(list.Fields);
 
-                            string fieldNameNoSpaces = fieldName.Replace(" ", string.Empty);
+                            string fieldNameNoSpaces = SecurityElement.Escape(fieldName.Replace(" ", string.Empty));
 
                             StringBuilder stringBuilder = new StringBuilder();
-                            // fieldName is concatenated into both the XML and the format string. A
-                            // quote breaks the attribute and a brace makes AppendFormat throw, and
-                            // both cases end in the catch with a null return.
-                            stringBuilder.AppendFormat("<Field Type='URL' DisplayName='" + fieldName + "' Name='" + fieldNameNoSpaces + "' ");
+                            // fieldName goes into the XML escaped and is not used as a format
+                            // string, so a brace or a quote in it is kept as it is.
+                            stringBuilder.Append("<Field Type='URL' DisplayName='" + SecurityElement.Escape(fieldName) + "' Name='" + fieldNameNoSpaces + "' ");
                             stringBuilder.AppendFormat(string.Format("Required='FALSE' EnforceUniqueValues='FALSE' Format='Hyperlink' "));
-                            stringBuilder.AppendFormat(string.Format("StaticName='" + fieldNameNoSpaces + "Link' />"));
+                            stringBuilder.Append("StaticName='" + fieldNameNoSpaces + "Link' />");
 
                             listField = list.Fields.AddFieldAsXml(stringBuilder.ToString(), true, AddFieldOptions.AddFieldInternalNameHint);
                             list.Update();

@@ -542,7 +542,7 @@ namespace SharePointCrudLibrary
             }
             catch (Exception ex)
             {
-                LogAppError("Templates", "6.8.9", Context.Url, Context.Url, "", "SharePointCrud.GetFileSearchQuery ERROR " + ex.Message, "", "", "", "ACTUAL ERROR");
+                LogAppError("Templates", "6.8.9", Context.Url, Context.Url, "", "SharePointCrud.GetFileSearchQuery ERROR " + ex.Message, "", "", "", ex.Message);
                 return null;
             }
 
