@@ -485,14 +485,9 @@ namespace SharePointCrudLibrary
                         ctx.Load(currFile);
                         ctx.ExecuteQuery();
 
-                        //Create folder if it doesn't exist
-                        string serverRelativeNewFileFolderUrl = newFileUrl.Substring(0,
-                            newFileUrl.LastIndexOf("/", StringComparison.Ordinal));
-                        destCrud.EnsureFolderTreeExists(serverRelativeNewFileFolderUrl);
-
                         // The target may lie in another site collection, which a move can't reach:
-                        // destCrud uploads the content there, overwriting an existing target, and
-                        // the file then leaves this site.
+                        // destCrud uploads the content there, making missing folders and
+                        // overwriting an existing target, and the file then leaves this site.
                         var content = currFile.OpenBinaryStream();
                         ctx.ExecuteQuery();
                         if (!destCrud.UploadFile(newFileUrl, StreamToBytes(content.Value))) throw new Exception(destCrud.Message);

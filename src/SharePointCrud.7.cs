@@ -78,8 +78,11 @@ namespace SharePointCrudLibrary
                         var list = web.Lists.GetById(listGuid);
                         var listItemUpdate = list.GetItemById(listItemId);
                         var fields = list.Fields;
-                        clientContext.Load(fields);
-                        clientContext.ExecuteQuery();
+                        if (fieldsToUpdate == null)
+                        {
+                            clientContext.Load(fields);
+                            clientContext.ExecuteQuery();
+                        }
 
                         foreach (var field in fieldsToUpdate == null ? WritableFieldValues(listItem, fields) : listItem.FieldValues.ToList())
                         {

@@ -481,9 +481,10 @@ namespace SharePointStandIn
             if (List == null) throw new ServerException("File Not Found.");
             foreach (var key in values.Keys)
             {
-                if (List.Field(key) == null) throw new ServerException("Column '" + key + "' does not exist. It may have been deleted by another user.");
+                var field = List.Field(key);
+                if (field == null) throw new ServerException("Column '" + key + "' does not exist. It may have been deleted by another user.");
                 // Created, Modified, Author and Editor are read-only too, yet take a value.
-                if (List.Field(key).ReadOnly && ServerKept.Contains(key))
+                if (field.ReadOnly && ServerKept.Contains(key))
                     throw new ServerException("Invalid data has been used to update the list item. The field you are trying to update may be read only.");
             }
             CheckFree(user);
