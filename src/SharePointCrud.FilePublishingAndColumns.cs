@@ -43,8 +43,7 @@ namespace SharePointCrudLibrary
                         // it.
                         if (file.CheckOutType != CheckOutType.None)
                         {
-                            var checkedoutuser = file.CheckedOutByUser;
-                            LogMessage(string.Format("File is checked out!"));
+                            LogMessage("File is checked out!");
                             return true;
                         }
                         else
@@ -212,11 +211,11 @@ namespace SharePointCrudLibrary
                         Web web = clientContext.Web;
                         // GetColumn turns the given column name into a Field; a null result means
                         // no match, and the method returns false without touching the file.
-                        Field colIntName = GetColumn(columnName);
+                        Field column = GetColumn(columnName);
 
-                        if (colIntName != null)
+                        if (column != null)
                         {
-                            String columnInternalName = colIntName.InternalName;
+                            String columnInternalName = column.InternalName;
                             var resource = ResourcePath.FromDecodedUrl(fileUrl);
                             File file = web.GetFileByServerRelativePath(resource);
                             clientContext.Load(file, i => i.ListItemAllFields[columnInternalName]);
@@ -274,12 +273,12 @@ namespace SharePointCrudLibrary
                     {
                         //Resolve a file to be processed               
                         Web web = clientContext.Web;
-                        Field colIntName = GetColumn(columnName);
+                        Field column = GetColumn(columnName);
                         // The same lookup, checkout, update and minor check-in sequence as
                         // UpdateFileColumn, without the longer request timeout.
-                        if (colIntName != null)
+                        if (column != null)
                         {
-                            String columnInternalName = colIntName.InternalName;
+                            String columnInternalName = column.InternalName;
                             var resource = ResourcePath.FromDecodedUrl(fileUrl);
                             File file = web.GetFileByServerRelativePath(resource);
                             clientContext.Load(file, i => i.ListItemAllFields[columnInternalName]);
@@ -480,7 +479,6 @@ namespace SharePointCrudLibrary
                         Web web = clientContext.Web;
                         // Each column is sent in its own round trip so that one failing column
                         // does not block the rest.
-                        ExceptionHandlingScope scope = new ExceptionHandlingScope(clientContext);
                         var resource = ResourcePath.FromDecodedUrl(fileUrl);
                         File file = web.GetFileByServerRelativePath(resource);
                         var listItem = file.ListItemAllFields;
@@ -540,10 +538,10 @@ namespace SharePointCrudLibrary
                     {
                         //Resolve a file to be processed               
                         Web web = clientContext.Web;
-                        Field colIntName = GetColumn(columnName);
-                        if (colIntName != null)
+                        Field column = GetColumn(columnName);
+                        if (column != null)
                         {
-                            var columnInternalName = colIntName.InternalName;
+                            var columnInternalName = column.InternalName;
                             var resource = ResourcePath.FromDecodedUrl(fileUrl);
                             File file = web.GetFileByServerRelativePath(resource);
                             clientContext.Load(file, i => i.ListItemAllFields[columnInternalName]);
@@ -552,7 +550,7 @@ namespace SharePointCrudLibrary
                             // An empty column gives a null value, so ToString throws; the catch
                             // block then turns that into a null return, the same as for other
                             // errors.
-                            string fileColumnValue = (listItem[colIntName.InternalName]).ToString();
+                            string fileColumnValue = (listItem[column.InternalName]).ToString();
                             LogMessage("File column successfully retrieved!");
                             return fileColumnValue;
 

@@ -31,8 +31,6 @@ namespace SharePointCrudLibrary
                     {
                         Web web = ctx.Web;
 
-                        List<ListItem> foldersInLibrary = new List<ListItem>();
-
                         List list = web.Lists.GetByTitle(listName);
 
                         // Runs before every request this context sends, so each request carries
@@ -131,8 +129,6 @@ namespace SharePointCrudLibrary
                     {
                         Web web = ctx.Web;
 
-                        List<ListItem> foldersInLibrary = new List<ListItem>();
-
                         List list = web.Lists.GetByTitle(listName);
 
                         ctx.ExecutingWebRequest += delegate (object sender, WebRequestEventArgs e)
@@ -198,19 +194,18 @@ namespace SharePointCrudLibrary
         {
             Uri uri = new Uri(fullUrl);
 
-            string pathAndQuery = uri.PathAndQuery;
-            return pathAndQuery;
+            return uri.PathAndQuery;
         }
 
         /// <summary>
-        /// Decodes escapes and drops the query. The URL above gives "/sites/a/My Doc.docx".
+        /// Decodes escapes and drops the query: "https://host/sites/a/My%20Doc.docx?web=1" gives
+        /// "/sites/a/My Doc.docx".
         /// </summary>
         public string GetServerRelativeUrlFromFullUrlNonEncoded(string fullUrl)
         {
             Uri uri = new Uri(fullUrl);
 
-            string localPath = uri.LocalPath;
-            return localPath;
+            return uri.LocalPath;
         }
 
         #region Upload
@@ -259,7 +254,7 @@ namespace SharePointCrudLibrary
                                 DateTime dateLastWrote = System.IO.File.GetLastWriteTimeUtc(filePaths[i]);
                                 DateTime dateSharePointUpdated = file.TimeLastModified;
                                 var compareResult = DateTime.Compare(dateLastWrote, dateSharePointUpdated);
-                                var lastWroteIsGreater = (int)compareResult > 0;
+                                var lastWroteIsGreater = compareResult > 0;
                                 // When OverwriteFileIfNewer is false the file is always replaced.
                                 // When it is true the file is replaced only if the local copy is
                                 // strictly newer, so equal timestamps skip the upload.

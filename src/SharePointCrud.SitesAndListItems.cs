@@ -102,7 +102,7 @@ namespace SharePointCrudLibrary
                             // fieldName goes into the XML escaped and is not used as a format
                             // string, so a brace or a quote in it is kept as it is.
                             stringBuilder.Append("<Field Type='URL' DisplayName='" + SecurityElement.Escape(fieldName) + "' Name='" + fieldNameNoSpaces + "' ");
-                            stringBuilder.AppendFormat(string.Format("Required='FALSE' EnforceUniqueValues='FALSE' Format='Hyperlink' "));
+                            stringBuilder.Append("Required='FALSE' EnforceUniqueValues='FALSE' Format='Hyperlink' ");
                             stringBuilder.Append("StaticName='" + fieldNameNoSpaces + "Link' />");
 
                             listField = list.Fields.AddFieldAsXml(stringBuilder.ToString(), true, AddFieldOptions.AddFieldInternalNameHint);
@@ -229,19 +229,18 @@ namespace SharePointCrudLibrary
                         var usedStorage = (float)siteUsage.Storage / 1024 / 1024;
 
                         //percentage of the storage quota in use
-                        var storageAllottment = ((double)(siteUsage.StoragePercentageUsed * 100));
+                        var percentageUsed = siteUsage.StoragePercentageUsed * 100;
 
                         // Total storage is derived as used divided by the fraction: 1024 MB at 25
                         // gives 1024 * 100 / 25 = 4096 MB. When no storage is used the percentage
                         // is 0, the division is 0/0 in double math, and the result is NaN rather
                         // than an exception.
-                        var totalAvailableStorage = (float)usedStorage * 100 / storageAllottment;
+                        var totalAvailableStorage = usedStorage * 100 / percentageUsed;
 
                         Dictionary<string, double> storageDict = new Dictionary<string, double>();
-                        storageDict.Add("StorageUsed", (double)usedStorage);
-                        // This recomputes the same value held in storageAllottment.
-                        storageDict.Add("PercentageUsed", ((double)(siteUsage.StoragePercentageUsed * 100)));
-                        storageDict.Add("TotalStorage", (double)totalAvailableStorage);
+                        storageDict.Add("StorageUsed", usedStorage);
+                        storageDict.Add("PercentageUsed", percentageUsed);
+                        storageDict.Add("TotalStorage", totalAvailableStorage);
 
                         LogMessage("Current site usage successfully retrieved!");
 

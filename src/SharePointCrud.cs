@@ -552,7 +552,6 @@ namespace SharePointCrudLibrary
                     using (var clientContext = Context)
                     {
                         Web web = clientContext.Web;
-                        List<ListItem> collListItem = new List<ListItem>();
 
                         List docLibrary = web.Lists.GetByTitle(listName);
                         clientContext.Load(docLibrary);
@@ -816,7 +815,6 @@ namespace SharePointCrudLibrary
                     using (var clientContext = Context)
                     {
                         Web web = clientContext.Web;
-                        List<ListItem> collListItem = new List<ListItem>();
 
                         // The user agent applies to every request this context sends, including
                         // the library load below, and the handler stays attached to the context.

@@ -143,11 +143,6 @@ namespace Microsoft.SharePoint.Client
         public string PagingInfo { get; set; }
     }
 
-    public class ExceptionHandlingScope
-    {
-        public ExceptionHandlingScope(ClientRuntimeContext context) { }
-    }
-
     public class ClientRuntimeContext : IDisposable
     {
         readonly List<Action> queue = new List<Action>();
