@@ -201,7 +201,7 @@ namespace SharePointCrudLibrary
 
                         LogMessage("Files successfully retrieved!");
 
-                        return validResources.ToList().Where(x => x.First.ToString().StartsWith(actualFolderUrl, true, System.Globalization.CultureInfo.InvariantCulture)).ToList();
+                        return validResources.Where(x => x.First.ToString().StartsWith(actualFolderUrl, true, System.Globalization.CultureInfo.InvariantCulture)).ToList();
                     }
                 }
                 catch (Exception ex)
@@ -346,7 +346,7 @@ namespace SharePointCrudLibrary
 
                         // Sorting happens only after all pages are fetched, because search pages
                         // are not ordered by date here.
-                        return validResources.ToList().OrderByDescending(x => x.Value.Date).Take(limitResultSet).ToList();
+                        return validResources.OrderByDescending(x => x.Value.Date).Take(limitResultSet).ToList();
                     }
                 }
                 catch (Exception ex)
@@ -637,7 +637,7 @@ namespace SharePointCrudLibrary
 
                     // Each row gets a new GUID as its PartitionKey, so a repeated application name
                     // in RowKey never collides on insert.
-                    AppUsageActivityEntity customer = new AppUsageActivityEntity()
+                    AppUsageActivityEntity activity = new AppUsageActivityEntity()
                     {
                         PartitionKey = Guid.NewGuid().ToString(),
                         RowKey = application,
@@ -652,8 +652,8 @@ namespace SharePointCrudLibrary
                         AppVersion = appVersion,
                         XPMKey = xpmKey
                     };
-                    TableOperation insertOperation = TableOperation.Insert(customer);
-                    TableResult result = table.Execute(insertOperation);
+                    TableOperation insertOperation = TableOperation.Insert(activity);
+                    table.Execute(insertOperation);
                 }
             }
             catch (Exception ex)
@@ -680,7 +680,7 @@ namespace SharePointCrudLibrary
                     CloudTableClient tableClient = storageAccount.CreateCloudTableClient();
                     CloudTable table = tableClient.GetTableReference("AppErrorTracking");
 
-                    AppErrorEntity customer = new AppErrorEntity()
+                    AppErrorEntity appError = new AppErrorEntity()
                     {
                         PartitionKey = Guid.NewGuid().ToString(),
                         RowKey = application,
@@ -696,8 +696,8 @@ namespace SharePointCrudLibrary
                         AppVersion = appVersion,
                         XPMKey = xpmKey
                     };
-                    TableOperation insertOperation = TableOperation.Insert(customer);
-                    TableResult result = table.Execute(insertOperation);
+                    TableOperation insertOperation = TableOperation.Insert(appError);
+                    table.Execute(insertOperation);
                 }
             }
             catch (Exception)

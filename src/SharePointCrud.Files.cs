@@ -32,8 +32,8 @@ namespace SharePointCrudLibrary
                         EnsureFolderTreeExists(folderServerRelativeUrl);
 
                         //Create the updated file
-                        var decodedFolderUrl = ResourcePath.FromDecodedUrl(folderServerRelativeUrl);
-                        var folder = web.GetFolderByServerRelativePath(decodedFolderUrl);
+                        var folderResourcePath = ResourcePath.FromDecodedUrl(folderServerRelativeUrl);
+                        var folder = web.GetFolderByServerRelativePath(folderResourcePath);
                         var contentStream = new MemoryStream(bytes);
                         File finalFile;
 
@@ -129,8 +129,8 @@ namespace SharePointCrudLibrary
                         //Create folder if it does not exist
                         EnsureFolderTreeExists(folderServerRelativeUrl);
 
-                        var decodedFolderUrl = ResourcePath.FromDecodedUrl(folderServerRelativeUrl);
-                        var folder = web.GetFolderByServerRelativePath(decodedFolderUrl);
+                        var folderResourcePath = ResourcePath.FromDecodedUrl(folderServerRelativeUrl);
+                        var folder = web.GetFolderByServerRelativePath(folderResourcePath);
 
                         var fileResourcePath = ResourcePath.FromDecodedUrl(fileUrl);
                         // The file must already exist. Loading TimeLastModified for a missing file
@@ -254,8 +254,8 @@ namespace SharePointCrudLibrary
                         //Create folder if it does not exist
                         EnsureFolderTreeExists(folderServerRelativeUrl);
 
-                        var decodedFolderUrl = ResourcePath.FromDecodedUrl(folderServerRelativeUrl);
-                        var folder = web.GetFolderByServerRelativePath(decodedFolderUrl);
+                        var folderResourcePath = ResourcePath.FromDecodedUrl(folderServerRelativeUrl);
+                        var folder = web.GetFolderByServerRelativePath(folderResourcePath);
 
                         //Read in bytes
                         var bytes = StreamToBytes(fstream);

@@ -18,7 +18,7 @@ namespace SharePointCrudLibrary
     public partial class SharePointCrud
     {
 
-        #region 8 Custom Errors        
+        #region Custom Errors
         private void FileNotCheckedOutException()
         {
             Exception ex = new Exception("File is not checked out!", new Exception());
@@ -49,7 +49,7 @@ namespace SharePointCrudLibrary
             Exception ex = new Exception("Task already started!", new Exception());
             LogErrorMessage(ex);
         }
-        private void TaskAlreadyCompleteddException()
+        private void TaskAlreadyCompletedException()
         {
             Exception ex = new Exception("Task already completed!", new Exception());
             LogErrorMessage(ex);
@@ -222,7 +222,7 @@ namespace SharePointCrudLibrary
                     int startRow = 0;
                     using (ClientContext context = Context)
                     {
-                        var u = HttpUtility.UrlPathEncode(folderUrl.Substring(folderUrl.LastIndexOf("/")), true);
+                        var encodedFolderName = HttpUtility.UrlPathEncode(folderUrl.Substring(folderUrl.LastIndexOf("/")), true);
 
                         // The trailing * makes this a prefix match on path, so folderUrl itself
                         // and everything below it are returned. IsContainer restricts the results
@@ -269,7 +269,7 @@ namespace SharePointCrudLibrary
                                 var res = new SearchResultFolder
                                 {
                                     Id = item["DocId"].ToString(),
-                                    Name = System.IO.Path.GetFileName(itemPath.ToString()),                                    
+                                    Name = System.IO.Path.GetFileName(itemPath),                                    
                                     Path = itemPath,
                                     ParentPath = parentLink,
                                     ParentRelativePath = parentLink.Replace(context.Url, ""),
@@ -292,7 +292,7 @@ namespace SharePointCrudLibrary
                                         var subFolderRes = new SearchResultFolder
                                         {
                                             Id = subFolder["DocId"].ToString(),
-                                            Name = System.IO.Path.GetFileName(subFolderPath.ToString()),
+                                            Name = System.IO.Path.GetFileName(subFolderPath),
                                             Path = subFolderPath,
                                             ParentPath = subFolderParentLink,
                                             ParentRelativePath = subFolderParentLink.Replace(context.Url, ""),
@@ -315,10 +315,9 @@ namespace SharePointCrudLibrary
 
                         // Paging can yield the same folder more than once, so duplicates are
                         // removed with DistinctItemComparer and the result is sorted again.
-                        var test = searchResult.Distinct(new DistinctItemComparer());
-                        var okMan = test.OrderBy(x => x.Path).ToList();
+                        var distinctFolders = searchResult.Distinct(new DistinctItemComparer());
 
-                        return okMan;
+                        return distinctFolders.OrderBy(x => x.Path).ToList();
                     }
                 }
                 catch (Exception ex)
@@ -354,7 +353,7 @@ namespace SharePointCrudLibrary
                         var uri = new Uri(folderUrl);
                         // FileRef and FileDirRef are server-relative, so this scheme-and-host
                         // prefix turns them into absolute URLs comparable with context.Url.
-                        var serverAdress = "https://" + uri.Host;
+                        var serverAddress = "https://" + uri.Host;
 
                         var items = GetAllFolders(uri.AbsolutePath, "Documents");
 
@@ -368,12 +367,12 @@ namespace SharePointCrudLibrary
                         // The list is materialised once so that the indexed loop and the subfolder
                         // scan below do not enumerate the source again.
                         var listItems = items as IList<ListItem> ?? items.ToList();
-                        var itemCount = listItems.Count();
+                        var itemCount = listItems.Count;
 
                         for (var i = 0; i < itemCount; i++)
                         {
-                            var itemPath = serverAdress + listItems[i].FieldValuesAsText["FileRef"];
-                            var parentLink = serverAdress + listItems[i].FieldValuesAsText["FileDirRef"];
+                            var itemPath = serverAddress + listItems[i].FieldValuesAsText["FileRef"];
+                            var parentLink = serverAddress + listItems[i].FieldValuesAsText["FileDirRef"];
                             var res = new SearchResultFolder
                             {
                                 Id = listItems[i].FieldValuesAsText["UniqueId"],
@@ -388,14 +387,14 @@ namespace SharePointCrudLibrary
                             // Descendants are matched by prefix against the absolute itemPath, as
                             // in the search version, and every descendant is attached, not just
                             // direct children.
-                            var subFolders = listItems.Where(x => (serverAdress + x.FieldValuesAsText["FileRef"]).StartsWith(itemPath) && serverAdress + x.FieldValuesAsText["FileRef"] != itemPath).ToList();
+                            var subFolders = listItems.Where(x => (serverAddress + x.FieldValuesAsText["FileRef"]).StartsWith(itemPath) && serverAddress + x.FieldValuesAsText["FileRef"] != itemPath).ToList();
                             if (subFolders.Any())
                             {
                                 res.HasSubFolders = true;
                                 foreach (var subFolder in subFolders)
                                 {
-                                    var subFolderPath = serverAdress + subFolder.FieldValuesAsText["FileRef"];
-                                    var subFolderParentLink = serverAdress + subFolder.FieldValuesAsText["FileDirRef"];
+                                    var subFolderPath = serverAddress + subFolder.FieldValuesAsText["FileRef"];
+                                    var subFolderParentLink = serverAddress + subFolder.FieldValuesAsText["FileDirRef"];
                                     var subFolderRes = new SearchResultFolder
                                     {
                                         Id = subFolder.FieldValuesAsText["UniqueId"],
@@ -413,10 +412,9 @@ namespace SharePointCrudLibrary
                             searchResult.Add(res);
                         }
                         LogMessage("Folders successfully retrieved!");
-                        var test = searchResult.Distinct(new DistinctItemComparer());
+                        var distinctFolders = searchResult.Distinct(new DistinctItemComparer());
 
-                        var okMan = test.OrderBy(x => x.Path).ToList();
-                        return okMan;
+                        return distinctFolders.OrderBy(x => x.Path).ToList();
                     }
                 }
                 catch (Exception ex)
@@ -605,8 +603,8 @@ namespace SharePointCrudLibrary
                         LogMessage("Items successfully retrieved!");
                         // DistinctItemComparerItem removes duplicates that repeated pages produce,
                         // before the final sort by path.
-                        var test = searchResult.Distinct(new DistinctItemComparerItem());
-                        return test.OrderBy(x => x.Path).ToList();
+                        var distinctItems = searchResult.Distinct(new DistinctItemComparerItem());
+                        return distinctItems.OrderBy(x => x.Path).ToList();
                     }
                 }
                 catch (Exception ex)

@@ -176,11 +176,11 @@ namespace SharePointCrudLibrary
 								// The whole local file is read into memory before it is uploaded.
 								var fileData = StreamToBytes(fs);
 
-								var bytes = new MemoryStream(fileData);
+								var contentStream = new MemoryStream(fileData);
 								var fileCreationInformation = new FileCreationInformation
 								{
 									Url = fileUrl,
-									ContentStream = bytes,
+									ContentStream = contentStream,
 									Overwrite = true
 								};
 								file = folder.Files.Add(fileCreationInformation);
@@ -258,11 +258,11 @@ namespace SharePointCrudLibrary
 
 							var fileData = StreamToBytes(fs);
 
-							var bytes = new MemoryStream(fileData);
+							var contentStream = new MemoryStream(fileData);
 							var fileCreationInformation = new FileCreationInformation
 							{
 								Url = fileUrl,
-								ContentStream = bytes,
+								ContentStream = contentStream,
 								Overwrite = true
 							};
 							// Overwrite is true, so a file created at this URL between the

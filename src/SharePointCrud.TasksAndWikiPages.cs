@@ -272,8 +272,8 @@ namespace SharePointCrudLibrary
                         }
 
                         //Create the new blank Wiki page
-                        var newFle = wikiLib.RootFolder.Files.AddTemplateFile(newUrl, TemplateFileType.WikiPage);
-                        clientContext.Load(newFle);
+                        var newFile = wikiLib.RootFolder.Files.AddTemplateFile(newUrl, TemplateFileType.WikiPage);
+                        clientContext.Load(newFile);
                         clientContext.ExecuteQuery();
 
                         //Now we can add the html to the WikiField
@@ -701,7 +701,7 @@ namespace SharePointCrudLibrary
                                 return false;
 
                             case "Completed":
-                                TaskAlreadyCompleteddException();
+                                TaskAlreadyCompletedException();
                                 return false;
 
                             default:
@@ -749,7 +749,7 @@ namespace SharePointCrudLibrary
                         switch (taskItem["Status"].ToString())
                         {
                             case "Completed":
-                                TaskAlreadyCompleteddException();
+                                TaskAlreadyCompletedException();
                                 return false;
 
                             case "Not Started":
